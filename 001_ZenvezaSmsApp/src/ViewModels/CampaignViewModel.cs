@@ -164,7 +164,7 @@ public sealed partial class CampaignViewModel : ObservableObject
         var vm = _services.GetRequiredService<ImportViewModel>();
         try
         {
-            vm.Load(dialog.FileName, hadContacts: Contacts.Count > 0);
+            vm.Load(dialog.FileName, hasExistingContacts: Contacts.Count > 0);
         }
         catch (Exception ex)
         {
@@ -338,7 +338,7 @@ public sealed partial class CampaignViewModel : ObservableObject
         var number = await _dialogs.PromptAsync(
             "Туршилтын SMS",
             "Загварыг сонгосон харилцагчийн өгөгдлөөр бөглөж дараах дугаар руу илгээнэ.",
-            "99112233", multiline: false, defaultValue: _settings.Current.MonitorNumber);
+            "99112233", multiline: false, initial: _settings.Current.MonitorNumber);
         if (number is null) return;
 
         var phone = PhoneNumber.Normalize(number);
@@ -356,7 +356,7 @@ public sealed partial class CampaignViewModel : ObservableObject
                       ?? new Contact(phone);
         var text = new MessageTemplate(Template).Render(contact, new RenderOptions { Transliterate = _settings.Current.Transliterate });
 
-        var result = await gateway.SendAsync(phone, text);
+        var result = await gateway.SendAsync(phone, text, CancellationToken.None);
         if (result.Success)
             _dialogs.Success("Туршилтын SMS илгээгдлээ", result.Info ?? phone);
         else
@@ -436,7 +436,7 @@ public sealed partial class CampaignViewModel : ObservableObject
             "Загвар хадгалах",
             "Баганын тохиргоо болон одоогийн мессежийн текстийг нэг загвар болгон хадгална. Ижил бүтэцтэй файл импортлоход автоматаар сонгогдоно.",
             "Жишээ: СӨХ-ийн сарын төлбөр",
-            defaultValue: SourceFileName is null ? null : Path.GetFileNameWithoutExtension(SourceFileName));
+            initial: SourceFileName is null ? null : Path.GetFileNameWithoutExtension(SourceFileName));
         if (string.IsNullOrWhiteSpace(name)) return;
 
         var presets = _settings.Current.ImportPresets;
@@ -590,7 +590,7 @@ public sealed partial class CampaignViewModel : ObservableObject
         if (plan.Blacklisted > 0) prompt += $"Хар жагсаалт (алгасна): {plan.Blacklisted}\n";
         if (plan.Duplicates > 0) prompt += $"Давхардсан (алгасна): {plan.Duplicates}\n";
         if (plan.Warnings.Count > 0) prompt += $"\n⚠ {string.Join("\n⚠ ", plan.Warnings)}";
-        if (gateway.Kind == GatewayKind.Simulator)
+        if (gateway.Kind == GatewayKind.Simulation)
             prompt += "\n\nСимуляц горим — бодитоор SMS илгээгдэхгүй.";
         if (trial)
             prompt += "\n\nТуршилтын хувилбар: 1 SMS.";
@@ -629,12 +629,12 @@ public sealed partial class CampaignViewModel : ObservableObject
         CampaignResult result;
         try
         {
-            (result, _) = await _campaigns.RunAsync(plan, gateway, Template, SourceFileName, options, progress, _pause, ct: _cts.Token);
+            (result, _) = await _campaigns.RunAsync(plan, gateway, Template, SourceFileName, options, progress, _pause, cancellationToken: _cts.Token);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Campaign crashed");
-            result = new CampaignResult(CampaignOutcome.GatewayError, 0, 0, plan.SmsCount, TimeSpan.Zero, ex.Message);
+            result = new CampaignResult(CampaignOutcome.StoppedByGateway, 0, 0, plan.SmsCount, TimeSpan.Zero, ex.Message);
         }
         finally
         {
@@ -675,14 +675,14 @@ public sealed partial class CampaignViewModel : ObservableObject
 
     // ------------------------------------------------------------ helpers
 
-    private bool IsTrial(ISmsGateway gateway) => gateway.Kind != GatewayKind.Simulator && !_license.IsLicensed;
+    private bool IsTrial(ISmsGateway gateway) => gateway.Kind != GatewayKind.Simulation && !_license.IsLicensed;
 
     private async Task<ISmsGateway?> EnsureGatewayReadyAsync()
     {
         var gateway = _gateways.Current;
         if (!gateway.IsReady)
         {
-            var goTo = gateway.Kind == GatewayKind.Device ? typeof(DevicePage) : typeof(SettingsPage);
+            var goTo = gateway.Kind == GatewayKind.Modem ? typeof(DevicePage) : typeof(SettingsPage);
             if (await _dialogs.ConfirmAsync("Gateway бэлэн биш",
                     gateway.NotReadyReason + "\n\nТохируулах хуудас руу шилжих үү?",
                     "Шилжих", "Болих"))
@@ -702,7 +702,7 @@ public sealed partial class CampaignViewModel : ObservableObject
     {
         Mappings = mappings;
         Placeholders.Clear();
-        foreach (var m in mappings.Where(m => m.Role is ColumnRole.Name or ColumnRole.Field))
+        foreach (var m in mappings.Where(m => m.Role is ColumnRole.Text or ColumnRole.Number))
             Placeholders.Add(m.PlaceholderName);
         ColumnsChanged?.Invoke(this, EventArgs.Empty);
         UpdatePreview();

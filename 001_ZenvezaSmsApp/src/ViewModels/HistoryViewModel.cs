@@ -46,7 +46,7 @@ public sealed partial class HistoryViewModel : ObservableObject
                      phone: phone.Length == 0 ? null : phone,
                      from: FromDate is { } f ? new DateTimeOffset(f.Date) : null,
                      to: ToDate is { } t ? new DateTimeOffset(t.Date.AddDays(1)) : null,
-                     limit: 500))
+                     take: 500))
             Campaigns.Add(new CampaignItem(campaign));
 
         Stats = _history.GetStats();

@@ -96,7 +96,7 @@ public sealed partial class ImportViewModel : ObservableObject
     [
         new(ColumnRole.Ignore, "Алгасах"),
         new(ColumnRole.Phone, "Утас"),
-        new(ColumnRole.Message, "Текст"),
+        new(ColumnRole.Text, "Текст"),
         new(ColumnRole.Number, "Тоо (12,500)")
     ];
 

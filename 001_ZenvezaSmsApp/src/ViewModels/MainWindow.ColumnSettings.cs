@@ -7,7 +7,7 @@ namespace Zenveza.Sms.App.ViewModels;
 
 public sealed partial class ColumnSetting : ObservableObject
 {
-    [ObservableProperty] private string _header = string.Empty;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Title))] private string _header = string.Empty;
     [ObservableProperty] private ColumnRole _role;
 
     public required string Letter { get; init; }

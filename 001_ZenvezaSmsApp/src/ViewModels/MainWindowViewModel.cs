@@ -61,8 +61,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // unlisted kinds fall to the generic not-ready text.
         GatewayStatus = gw.IsReady ? "Илгээхэд бэлэн" : gw.Kind switch
         {
-            Core.Gateways.GatewayKind.None => "Холбогдоогүй",
-            Core.Gateways.GatewayKind.Mobile => "Тохиргоо дутуу",
+            Core.Gateways.GatewayKind.Modem => "Холбогдоогүй",
+            Core.Gateways.GatewayKind.Vonage => "Тохиргоо дутуу",
             _ => "Бэлэн биш"
         };
     }

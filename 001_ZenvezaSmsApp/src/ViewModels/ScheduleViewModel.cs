@@ -93,9 +93,9 @@ public sealed partial class ScheduleViewModel : ObservableObject
             return;
         }
         var gateway = _gateways.Current;
-        // API gateways skip the license check. The license is checked before readiness, so an
+        // The simulation gateway skips the license check. The license is checked before readiness, so an
         // unlicensed user sees the license message first.
-        if (gateway.Kind != Core.Gateways.GatewayKind.Api && !_license.IsLicensed)
+        if (gateway.Kind != Core.Gateways.GatewayKind.Simulation && !_license.IsLicensed)
         {
             await _dialogs.AlertAsync("Лиценз шаардлагатай", _license.Status.Message);
             return;
@@ -119,7 +119,7 @@ public sealed record ScheduleItem(ScheduleRecord Record)
     {
         ScheduleStatus.Scheduled => "Товлогдсон",
         ScheduleStatus.Running => "Илгээж байна",
-        ScheduleStatus.Done => "Дууссан",
+        ScheduleStatus.Completed => "Дууссан",
         ScheduleStatus.Failed => "Амжилтгүй",
         ScheduleStatus.Missed => "Алгасагдсан",
         ScheduleStatus.Cancelled => "Цуцлагдсан",
@@ -148,7 +148,7 @@ public sealed record ScheduleItem(ScheduleRecord Record)
 
     public bool IsPending => Record.Status == ScheduleStatus.Scheduled;
     /// <summary>
-    /// Failed, Missed and Cancelled are the retryable end states. Done and Scheduled are excluded.
+    /// Failed, Missed and Cancelled are the retryable end states. Completed and Scheduled are excluded.
     /// </summary>
     public bool CanRetry => Record.Status is ScheduleStatus.Failed or ScheduleStatus.Missed or ScheduleStatus.Cancelled;
 }

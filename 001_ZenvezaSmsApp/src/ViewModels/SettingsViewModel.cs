@@ -38,13 +38,13 @@ public sealed partial class SettingsViewModel : ObservableObject
         // through 3600. For example, 0 is shown as 2 and 5000 is saved as 3600.
         DelaySeconds = Math.Max(s.DelaySeconds, 2);
         Transliterate = s.Transliterate;
-        SplitLongMessages = s.LongMessages == LongMessageMode.Part;
+        SplitLongMessages = s.LongMessages == LongMessageMode.SeparateMessages;
         Shuffle = s.Shuffle;
         MonitorNumber = s.MonitorNumber;
         MonitorStart = s.MonitorCheckpoints.HasFlag(MonitorCheckpoints.Start);
         MonitorQuarter = s.MonitorCheckpoints.HasFlag(MonitorCheckpoints.Quarter);
         MonitorHalf = s.MonitorCheckpoints.HasFlag(MonitorCheckpoints.Half);
-        MonitorThreeQuarters = s.MonitorCheckpoints.HasFlag(MonitorCheckpoints.ThreeQuarter);
+        MonitorThreeQuarters = s.MonitorCheckpoints.HasFlag(MonitorCheckpoints.ThreeQuarters);
         MonitorFinish = s.MonitorCheckpoints.HasFlag(MonitorCheckpoints.Finish);
         VonageKey = s.Vonage.ApiKey;
         VonageSecret = protector.Unprotect(s.Vonage.ApiSecretProtected);
@@ -118,14 +118,14 @@ public sealed partial class SettingsViewModel : ObservableObject
         s.Gateway = Gateway;
         s.DelaySeconds = Math.Clamp(DelaySeconds, 2, 3600);
         s.Transliterate = Transliterate;
-        s.LongMessages = SplitLongMessages ? LongMessageMode.Part : LongMessageMode.Send;
+        s.LongMessages = SplitLongMessages ? LongMessageMode.SeparateMessages : LongMessageMode.Concatenated;
         s.Shuffle = Shuffle;
         s.MonitorNumber = MonitorNumber.Trim();
         s.MonitorCheckpoints =
               (MonitorStart ? MonitorCheckpoints.Start : MonitorCheckpoints.None)
             | (MonitorQuarter ? MonitorCheckpoints.Quarter : MonitorCheckpoints.None)
             | (MonitorHalf ? MonitorCheckpoints.Half : MonitorCheckpoints.None)
-            | (MonitorThreeQuarters ? MonitorCheckpoints.ThreeQuarter : MonitorCheckpoints.None)
+            | (MonitorThreeQuarters ? MonitorCheckpoints.ThreeQuarters : MonitorCheckpoints.None)
             | (MonitorFinish ? MonitorCheckpoints.Finish : MonitorCheckpoints.None);
 
         s.Vonage.ApiKey = VonageKey.Trim();

@@ -106,7 +106,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
             FirstRowIsHeader = preset.FirstRowIsHeader;
             // Columns with no role are not shown in the editor, so saving this preset again drops
             // them from its column list.
-            foreach (var column in preset.Columns.Where(c => c.Role != ColumnRole.None))
+            foreach (var column in preset.Columns.Where(c => c.Role != ColumnRole.Ignore))
                 AddColumnRow(new TemplateColumn
                 {
                     Letter = column.Column,
@@ -133,7 +133,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
         Placeholders.Clear();
         // Only text-attribute and content columns become placeholders; a row with a blank header
         // uses its column letter instead.
-        foreach (var column in Columns.Where(c => c.Role is ColumnRole.TextAttribute or ColumnRole.Content))
+        foreach (var column in Columns.Where(c => c.Role is ColumnRole.Text or ColumnRole.Number))
             Placeholders.Add(string.IsNullOrWhiteSpace(column.Header) ? column.Letter : column.Header);
     }
 
@@ -146,7 +146,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
         // view dirty as well.
         Name = "Шинэ загвар";
         AddColumnRow(new TemplateColumn { Letter = "A", Header = "Утас", Role = ColumnRole.Phone });
-        AddColumnRow(new TemplateColumn { Letter = "B", Header = "Нэр", Role = ColumnRole.TextAttribute });
+        AddColumnRow(new TemplateColumn { Letter = "B", Header = "Нэр", Role = ColumnRole.Text });
         // Load(null) cleared the dirty flag, so the new unsaved preset is marked dirty again
         // explicitly.
         IsDirty = true;
@@ -162,7 +162,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
         AddColumnRow(new TemplateColumn
         {
             Letter = ContactImporter.ColumnLetter(next),
-            Role = ColumnRole.TextAttribute
+            Role = ColumnRole.Text
         });
         MarkDirty();
     }
@@ -209,7 +209,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
             Columns.Clear();
             // Keeps a detected column if it has either a role or a non-blank header; empty
             // unrecognized columns are skipped.
-            foreach (var d in detected.Where(c => c.Role != ColumnRole.None || !string.IsNullOrWhiteSpace(c.Header)))
+            foreach (var d in detected.Where(c => c.Role != ColumnRole.Ignore || !string.IsNullOrWhiteSpace(c.Header)))
                 AddColumnRow(new TemplateColumn { Letter = d.Letter, Header = d.Header, Role = d.Role });
             IsDirty = true;
             _dialogs.Info("Бүтэц уншигдлаа", $"{Columns.Count} багана. Үүргийг шалгаад хадгална уу.");

@@ -143,8 +143,8 @@ public partial class MainWindow : FluentWindow
             bool keepRunning = await _dialogs.ConfirmAsync(
                 "Хуваарьт илгээлт хүлээгдэж байна",
                 $"Дараагийн хуваарьт илгээлт {next:yyyy-MM-dd HH:mm}-д. Програм хаагдсан бол илгээгдэхгүй.\n\nЦонхыг багасгаж ажиллуулсан хэвээр үлдээх үү?",
-                primaryText: "Багасгах",
-                closeText: "Хаах");
+                confirmText: "Багасгах",
+                cancelText: "Хаах");
             if (keepRunning) WindowState = WindowState.Minimized;
             else { _viewModel.CloseConfirmed = true; Close(); }
             return;

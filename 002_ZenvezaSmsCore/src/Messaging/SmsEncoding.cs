@@ -99,7 +99,7 @@ public static class SmsEncoding
             var rest = word;
             while (Analyze(rest).Units > single)
             {
-                var take = single;
+                var take = Math.Min(single, rest.Length);
                 // Shrinking is needed because extension characters take 2 units, so `single` chars
                 // can exceed `single` units.
                 while (Analyze(rest[..take]).Units > single)
