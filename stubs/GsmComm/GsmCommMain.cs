@@ -1,5 +1,5 @@
 // Stand-in for the GSMComm library, which NuGet does not serve: talks to a GSM modem over a serial
-// port with AT commands and sends SMS in text mode.
+// port with AT commands and sends SMS in PDU mode.
 
 using System.IO.Ports;
 using System.Text;
@@ -106,29 +106,21 @@ public sealed class GsmCommMain
     }
 
     /// <summary>
-    /// Sends one SMS in text mode: GSM text as GSM alphabet codes, UCS-2 text (and the number)
-    /// as hex with AT+CSCS="UCS2".
+    /// Sends one SMS in PDU mode through the modem's own SMS centre.
     /// </summary>
     public void SendMessage(SmsSubmitPdu pdu)
     {
-        // Converted before any command, so a text that cannot be typed sends nothing.
-        byte[] body = pdu.Unicode ? Encoding.ASCII.GetBytes(ToUcs2Hex(pdu.Text)) : GsmAlphabet.Encode(pdu.Text);
-        string destination = pdu.Unicode ? ToUcs2Hex(pdu.Destination) : pdu.Destination;
-
         lock (_sync)
         {
-            Execute("AT+CMGF=1");
-            Execute(pdu.Unicode ? "AT+CSCS=\"UCS2\"" : "AT+CSCS=\"GSM\"");
-            // SMS-SUBMIT with a 24-hour validity; the data coding scheme is 8 for UCS-2, 0 for GSM.
-            Execute(pdu.Unicode ? "AT+CSMP=17,167,0,8" : "AT+CSMP=17,167,0,0");
+            Execute("AT+CMGF=0");
 
-            string command = $"AT+CMGS=\"{destination}\"";
+            // The length counts the TPDU's octets; the "00" before it selects the stored SMS centre.
+            string command = $"AT+CMGS={pdu.Tpdu.Length}";
             _port.DiscardInBuffer();
             _port.Write(command + "\r");
             Read(command, prompt: true);
 
-            _port.Write(body, 0, body.Length);
-            _port.Write(CtrlZ.ToString());
+            _port.Write("00" + Convert.ToHexString(pdu.Tpdu) + CtrlZ);
             Read(command, prompt: false);
         }
     }
@@ -190,7 +182,4 @@ public sealed class GsmCommMain
 
     private static string Failed(string command, string answer) =>
         $"Модем \"{command}\" командад алдаа буцаалаа: {answer}";
-
-    /// <summary>UTF-16 big-endian as hex, the form AT+CSCS="UCS2" expects.</summary>
-    private static string ToUcs2Hex(string text) => Convert.ToHexString(Encoding.BigEndianUnicode.GetBytes(text));
 }

@@ -1,5 +1,5 @@
-// Stand-in for the GSMComm library, which NuGet does not serve: splits a text into the SMS parts
-// that are each sent on their own in text mode.
+// Stand-in for the GSMComm library, which NuGet does not serve: splits a text into the PDUs of
+// one SMS, joined by a concatenation header when it takes several parts.
 
 namespace GsmComm.PduConverter.SmartMessaging;
 
@@ -7,8 +7,9 @@ namespace GsmComm.PduConverter.SmartMessaging;
 public static class SmartMessageFactory
 {
     /// <summary>
-    /// Returns the text as one part when it fits one SMS (160 GSM units or 70 UCS-2 chars),
-    /// otherwise as parts of at most 153 GSM units or 67 UCS-2 chars.
+    /// Returns the text as one PDU when it fits one SMS (160 GSM units or 70 UCS-2 chars),
+    /// otherwise as parts of at most 153 GSM units or 67 UCS-2 chars, each with a concatenation
+    /// header that shares one reference number.
     /// </summary>
     public static SmsSubmitPdu[] CreateConcatTextMessage(string text, bool unicode, string destination)
     {
@@ -19,7 +20,7 @@ public static class SmartMessageFactory
         if (text.Sum(units) <= single)
             return [new SmsSubmitPdu(text, unicode, destination)];
 
-        var parts = new List<SmsSubmitPdu>();
+        var texts = new List<string>();
         int start = 0;
         while (start < text.Length)
         {
@@ -32,9 +33,13 @@ public static class SmartMessageFactory
             if (end < text.Length && char.IsHighSurrogate(text[end - 1]))
                 end--;
 
-            parts.Add(new SmsSubmitPdu(text[start..end], unicode, destination));
+            texts.Add(text[start..end]);
             start = end;
         }
-        return parts.ToArray();
+
+        // Header length 5, then IEI 00 (8-bit reference), its length 3, reference, count, number.
+        byte reference = (byte)Random.Shared.Next(256);
+        return texts.Select((part, i) => new SmsSubmitPdu(part, unicode, destination,
+            [0x05, 0x00, 0x03, reference, (byte)texts.Count, (byte)(i + 1)])).ToArray();
     }
 }

@@ -1,12 +1,14 @@
 // Stand-in for the licence and payment server, which is not part of this repo. It answers the
 // app's /api/license calls as a payment server that is never paid: invoices stay unpaid until they
-// lapse, and no serial is ever issued. Orders live in memory only.
+// lapse, and no serial is ever issued. An invoice carries a QR code of its payment URL. Orders live
+// in memory only.
 // Run: dotnet run --project stubs/LicenseServer -- --urls http://127.0.0.1:5080
 // and point the app at it with OBNOMEX_LICENSE_API=http://127.0.0.1:5080/api/license
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using QRCoder;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.ConfigureHttpJsonOptions(o =>
@@ -29,6 +31,8 @@ api.MapPost("/invoice", (LicenseRequest req, HttpRequest http) =>
     var orderId = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
     var order = new Order(req.PcId, DateTimeOffset.UtcNow + invoiceLifetime);
     orders[orderId] = order;
+    var payUrl = $"{http.Scheme}://{http.Host}/pay/{orderId}";
+    using var qr = QRCodeGenerator.GenerateQrCode(payUrl, QRCodeGenerator.ECCLevel.M);
     return Results.Ok(new LicenseReply("invoice")
     {
         OrderId = orderId,
@@ -37,7 +41,8 @@ api.MapPost("/invoice", (LicenseRequest req, HttpRequest http) =>
         Description = $"Zenveza SMS {req.Version} — {LicenseDays} хоногийн лиценз",
         LicenseDays = LicenseDays,
         ExpiresAt = order.ExpiresAt,
-        ShortUrl = $"{http.Scheme}://{http.Host}/pay/{orderId}",
+        ShortUrl = payUrl,
+        QrImage = Convert.ToBase64String(new PngByteQRCode(qr).GetGraphic(8)),
     });
 });
 
@@ -84,5 +89,6 @@ record LicenseReply(string Status)
     public int? LicenseDays { get; init; }
     public DateTimeOffset? ExpiresAt { get; init; }
     public string? ShortUrl { get; init; }
+    public string? QrImage { get; init; }
     public string? Message { get; init; }
 }

@@ -172,18 +172,24 @@ public sealed class SendingTests
     }
 
     [Theory]
-    [InlineData(2, 2, true, 3, "2 4")]
-    [InlineData(5, 2, false, 3, "2 4")]
-    [InlineData(1, 0, false, 1, "")]
-    public async Task Failed_sends_are_retried_after_growing_waits(int failures, int retries, bool sent, int calls, string waits)
+    [InlineData("FFS", true, 3, "2 4", null)]
+    [InlineData("FFFF", false, 3, "2 4", "алдаа")]
+    [InlineData("NS", false, 1, "", "хариу ирсэнгүй")]
+    [InlineData("TS", false, 1, "", "порт хаалттай")]
+    public async Task Failed_sends_are_retried_after_growing_waits_unless_not_retryable(string script, bool sent, int calls, string waits, string? error)
     {
         var contact = Person(1);
         var plan = Plan([contact]);
         var options = Quick();
-        options.RetriesPerMessage = retries;
+        options.RetriesPerMessage = 2;
         var time = new InstantTime();
-        var gateway = new ScriptedGateway((i, _) => i == 0 ? throw new InvalidOperationException("порт хаалттай")
-            : Task.FromResult(i < failures ? SendResult.Fail("алдаа") : SendResult.Ok()));
+        var gateway = new ScriptedGateway((i, _) => script[i] switch
+        {
+            'T' => throw new InvalidOperationException("порт хаалттай"),
+            'N' => Task.FromResult(SendResult.Fail("хариу ирсэнгүй", retryable: false)),
+            'F' => Task.FromResult(SendResult.Fail("алдаа")),
+            _ => Task.FromResult(SendResult.Ok()),
+        });
 
         var result = await new CampaignRunner(time: time).RunAsync(plan, gateway, options);
 
@@ -191,7 +197,7 @@ public sealed class SendingTests
         Assert.Equal(waits, string.Join(' ', time.Delays.Select(d => d.TotalSeconds)));
         Assert.Equal((sent ? 1 : 0, CampaignOutcome.Completed), (result.Sent, result.Outcome));
         Assert.Equal(sent ? DeliveryStatus.Sent : DeliveryStatus.Failed, contact.Status);
-        Assert.Equal(sent ? null : calls == 1 ? "порт хаалттай" : "алдаа", contact.Error);
+        Assert.Equal(error, contact.Error);
     }
 
     [Theory]

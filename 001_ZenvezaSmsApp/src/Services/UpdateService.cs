@@ -30,7 +30,7 @@ public sealed class UpdateService
     /// <summary>False for a copy run from a build folder, which Velopack cannot update.</summary>
     public bool IsInstalled => _manager.IsInstalled;
 
-    /// <summary>Raised when an update has been downloaded in the background.</summary>
+    /// <summary>Raised when an update has been downloaded.</summary>
     public event EventHandler<AppUpdate>? UpdateReady;
 
     /// <summary>Returns the newer release, or null when this one is the latest.</summary>
@@ -40,10 +40,12 @@ public sealed class UpdateService
         return info is null ? null : new AppUpdate(info.TargetFullRelease.Version.ToString(), info);
     }
 
+    /// <summary>Downloads the release, then raises <see cref="UpdateReady"/>.</summary>
     public async Task DownloadAsync(AppUpdate update, Action<int> progress)
     {
         await _manager.DownloadUpdatesAsync(update.Info, progress).ConfigureAwait(false);
         _downloaded = update;
+        UpdateReady?.Invoke(this, update);
     }
 
     /// <summary>Installs the downloaded release and starts it again.</summary>
@@ -53,7 +55,7 @@ public sealed class UpdateService
             _manager.ApplyUpdatesAndRestart(_downloaded.Info);
     }
 
-    /// <summary>Checks and downloads quietly, then raises <see cref="UpdateReady"/>.</summary>
+    /// <summary>Checks and downloads quietly; the download raises <see cref="UpdateReady"/>.</summary>
     public async Task CheckInBackgroundAsync()
     {
         if (!IsInstalled) return;
@@ -62,7 +64,6 @@ public sealed class UpdateService
             var update = await CheckAsync().ConfigureAwait(false);
             if (update is null) return;
             await DownloadAsync(update, _ => { }).ConfigureAwait(false);
-            UpdateReady?.Invoke(this, update);
         }
         catch (Exception ex)
         {

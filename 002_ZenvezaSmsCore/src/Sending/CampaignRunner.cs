@@ -158,8 +158,8 @@ public sealed class CampaignRunner
                 }
 
                 // A fatal result is returned at once without retrying, and the caller then stops
-                // the whole campaign.
-                if (result.Success || result.Fatal || attempt >= retries)
+                // the whole campaign. A result that is not retryable is returned at once too.
+                if (result.Success || result.Fatal || !result.Retryable || attempt >= retries)
                     return result;
 
                 _logger.LogInformation("Retrying {Phone} after error: {Error}", item.Phone, result.Error);
