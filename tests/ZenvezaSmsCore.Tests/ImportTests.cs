@@ -154,6 +154,7 @@ public sealed class ImportTests : IDisposable
     [InlineData("1 234 500₮", 1234500.0)]
     [InlineData("1234500.0", 1234500.0)]
     [InlineData("1.234.500,5", 1234500.5)]
+    [InlineData("1234,5", 1234.5)]
     [InlineData("abc", null)]
     public void TryParseNumber_reads_grouped_and_european_amounts(string raw, double? expected)
     {

@@ -140,11 +140,10 @@ public sealed partial class ModemService : IDisposable
         finally
         {
             _lock.Release();
+            // Raised outside the lock so handlers can call back into this service without blocking
+            // on the semaphore, and on a failed connect too, since the old connection is closed.
+            ConnectionChanged?.Invoke(this, EventArgs.Empty);
         }
-
-        // Raised outside the lock so handlers can call back into this service without blocking on
-        // the semaphore.
-        ConnectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Холболтыг салгана. Портыг чөлөөлөхгүй бол өөр програм нээж чадахгүй.</summary>

@@ -98,9 +98,16 @@ public sealed partial class BlacklistViewModel : ObservableObject
         var dialog = new SaveFileDialog { Filter = "Текст|*.txt", FileName = "blacklist.txt" };
         if (dialog.ShowDialog() != true) return;
 
-        // Writes in list order, one number per line, which ParseMany reads back on import.
-        await File.WriteAllLinesAsync(dialog.FileName, Numbers);
-        _dialogs.Success("Хар жагсаалт", $"{Numbers.Count} дугаар хадгалагдлаа.");
+        try
+        {
+            // Writes in list order, one number per line, which ParseMany reads back on import.
+            await File.WriteAllLinesAsync(dialog.FileName, Numbers);
+            _dialogs.Success("Хар жагсаалт", $"{Numbers.Count} дугаар хадгалагдлаа.");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await _dialogs.AlertAsync("Экспорт амжилтгүй", ex.Message);
+        }
     }
 
     /// <summary>Өгөгдсөн дугааруудыг жагсаалтад хавсралтаар нэмж, нийт шинээр нэмэгдсэн тоог буцаана.</summary>

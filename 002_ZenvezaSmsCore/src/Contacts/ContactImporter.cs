@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using Zenveza.Sms.Core.Messaging;
 using ClosedXML.Excel;
 
@@ -164,8 +165,10 @@ public sealed class ContactImporter
         string text = raw.Trim().Replace(" ", string.Empty).Replace("₮", string.Empty);
 
         // With the invariant culture, a comma is read as a thousands separator, so "1,234,500"
-        // parses here as 1234500.
-        if (decimal.TryParse(text, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out value)) return true;
+        // parses here as 1234500. A last comma followed by other than three digits is a decimal
+        // comma, as in "1234,5", and is left to the fallback below.
+        if (!Regex.IsMatch(text, @",(\d{1,2}|\d{4,})$")
+            && decimal.TryParse(text, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out value)) return true;
 
         // Монгол/Европ загвар: "1.234.500,5"
         text = text.Replace(".", string.Empty).Replace(',', '.');

@@ -74,8 +74,8 @@ public sealed class CampaignRunner
             catch (OperationCanceledException)
             {
                 // A cancelled send counts as neither sent nor failed, so the contact goes back to
-                // Pending to be sent again later.
-                if (message.Contact is { } half) half.Status = DeliveryStatus.Pending;
+                // Pending to be sent again later, unless an earlier part of it failed.
+                if (message.Contact is { } half && !failedContacts.Contains(half)) half.Status = DeliveryStatus.Pending;
                 return Finish(CampaignOutcome.Cancelled, "Хэрэглэгч зогсоолоо.");
             }
 
