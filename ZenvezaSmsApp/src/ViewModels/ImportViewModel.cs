@@ -15,15 +15,15 @@ namespace Zenveza.Sms.App.ViewModels;
 /// </summary>
 public sealed partial class ImportViewModel : ObservableObject
 {
-    private readonly ContactImporter hc;
-    private readonly ISettingsStore hd;
+    private readonly ContactImporter _importer;
+    private readonly ISettingsStore _settings;
     private string? _path;                                        // backing store for the FileName property
     private SheetPreview? _preview;
 
     public ImportViewModel(ContactImporter importer, ISettingsStore settings)
     {
-        hc = importer;
-        hd = settings;
+        _importer = importer;
+        _settings = settings;
         _path = string.Empty;
         Sheets = [];
         Columns = [];
@@ -112,7 +112,7 @@ public sealed partial class ImportViewModel : ObservableObject
         OnPropertyChanged(nameof(FileName));
 
         Sheets.Clear();
-        foreach (var name in hc.GetSheetNames(path))
+        foreach (var name in _importer.GetSheetNames(path))
             Sheets.Add(name);
 
         // The assignment triggers OnSelectedSheetChanged, which loads the preview. It is null when
@@ -129,7 +129,7 @@ public sealed partial class ImportViewModel : ObservableObject
         {
             // Only the first 50 rows are loaded; this is for preview and detection, not the
             // import.
-            _preview = hc.Preview(_path!, value, 50);
+            _preview = _importer.Preview(_path!, value, 50);
             Error = null;
         }
         catch (Exception ex)
@@ -209,7 +209,7 @@ public sealed partial class ImportViewModel : ObservableObject
         if (_preview is null)
             return;
 
-        foreach (var match in PresetMatcher.Rank(hd.Current.ImportPresets, HeaderRow, _preview.Columns.Count, 0.01))
+        foreach (var match in PresetMatcher.Rank(_settings.Current.ImportPresets, HeaderRow, _preview.Columns.Count, 0.01))
             PresetMatches.Add(match);
 
         var best = PresetMatches.FirstOrDefault();
@@ -314,7 +314,7 @@ public sealed partial class ImportViewModel : ObservableObject
         {
             // The import runs off the UI thread. Result and Mappings are set before
             // CloseRequested, so a handler reading them sees this import.
-            Result = await Task.Run(() => hc.Import(_path!, options));
+            Result = await Task.Run(() => _importer.Import(_path!, options));
             Mappings = mappings;
             CloseRequested?.Invoke(this, true);
         }
