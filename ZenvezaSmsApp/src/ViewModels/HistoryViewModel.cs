@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using Zenveza.Sms.App.Services;

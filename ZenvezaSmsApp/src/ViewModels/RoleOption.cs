@@ -1,7 +1,4 @@
-using System.CodeDom.Compiler;
 using Zenveza.Sms.Core.Contacts;
-using CommunityToolkit.Mvvm.ComponentModel;
-using Wpf.Ui.Controls;
 
 namespace Zenveza.Sms.App.ViewModels;
 
