@@ -5,8 +5,8 @@ using Microsoft.Data.Sqlite;
 namespace Zenveza.Sms.Core.Data;
 
 /// <summary>
-/// Research traceability (Constitution IX): what was sent to whom, when, to which gateway, from which
-/// template, with what outcome. Reads/writes the same DB as the case store. Campaign rows accumulate
+/// The send history: what was sent to whom, when, to which gateway, from which
+/// template, with what outcome. Reads/writes the same DB as the schedule store. Campaign rows accumulate
 /// sent/failed counts as the dispatch progresses; message rows record each individual delivery.
 /// </summary>
 public sealed class HistoryStore(AppDatabase db)
@@ -75,9 +75,9 @@ public sealed class HistoryStore(AppDatabase db)
     }
 
     /// <summary>
-    /// Campaign list with optional filters (FR-012): recipient phone (partial match over the campaign's
+    /// Campaign list with optional filters: recipient phone (partial match over the campaign's
     /// logged messages), started within [from, to). Newest first, page-limited — never walks the whole
-    /// archive (NFR-008).
+    /// archive.
     /// </summary>
     public IReadOnlyList<CampaignRecord> ListCampaigns(
         int take = 200, int skip = 0,
@@ -181,7 +181,7 @@ public sealed class HistoryStore(AppDatabase db)
         return list;
     }
 
-    /// <summary>Cumulative counters (SC-006 / FR-020): real messages only (monitor copies excluded).</summary>
+    /// <summary>Cumulative counters: real messages only (monitor copies excluded).</summary>
     public HistoryStats GetStats()
     {
         using var c = db.Open();
@@ -213,9 +213,9 @@ public sealed class HistoryStore(AppDatabase db)
         cmd.ExecuteNonQuery();
     }
 
-    /// <summary>FR-008 retention: drops *finished* campaigns older than the window. Returns rows removed.
+    /// <summary>Retention: drops *finished* campaigns older than the window. Returns rows removed.
     /// An in-flight campaign is never pruned — its log is the only state needed once restart recovery
-    /// ran (FR-015), so removing it would silently erase what's being sent right now.</summary>
+    /// ran, so removing it would silently erase what's being sent right now.</summary>
     public int Prune(TimeSpan olderThan)
     {
         using var c = db.Open();
@@ -230,7 +230,7 @@ public sealed class HistoryStore(AppDatabase db)
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
 
-    /// <summary>FR-015: closes campaigns a crash left in flight — they never got `FinishedAt`, so a
+    /// <summary>Closes campaigns a crash left in flight — they never got `FinishedAt`, so a
     /// restarted app can say honestly what happened. Distinguished from an intentional cancel
     /// (`CampaignOutcome.Cancelled`) so they're never conflated or silently retried.</summary>
     public void CloseInterrupted()
