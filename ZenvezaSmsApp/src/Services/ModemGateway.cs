@@ -31,7 +31,7 @@ public sealed class ModemGateway : ISmsGateway
         var isUcs2 = info.Coding == SmsCoding.Ucs2;
         // Pads a single 7-bit part whose unit count is 7 mod 8 (for example 15 or 159) with one
         // space; UCS-2 and multipart texts are never padded.
-        var pad = !isUcs2 && info.Segments == 1 && info.Units % 8 == 7 && info.Units < 160;
+        var pad = !isUcs2 && info.Segments == 1 && info.Units % 8 == 7 && info.Units < SmsEncoding.Gsm7Single;
         if (pad)
             text += " ";
 

@@ -17,7 +17,7 @@ public sealed record VonageOptions
     public string From { get; init; } = string.Empty;
 
     /// <summary>Дотоодын дугаарыг E.164 болгоход залгана тал.</summary>
-    public string CountryCode { get; init; } = "976";
+    public string CountryCode { get; init; } = Contacts.PhoneNumber.MongoliaCountryCode;
 
     /// <summary>Үлдэгдлээс доош орвол анхааруулж зогсооно.</summary>
     public decimal MinimumBalance { get; init; } = 0.20m;
