@@ -81,10 +81,8 @@ public sealed class CampaignService
 
             // The runner works on a background thread, so the per-recipient history logging done by
             // this callback stays off the UI thread.
-            long id = campaignId;
-            // Captured in a local so the callback sees the id fixed at this point.
             Action<OutgoingMessage, SendResult>? onProcessed =
-                id == 0 ? null : (message, sendResult) => history.RecordMessage(id, message, sendResult, DateTimeOffset.Now);
+                campaignId == 0 ? null : (message, sendResult) => history.RecordMessage(campaignId, message, sendResult, DateTimeOffset.Now);
 
             // CancellationToken.None here so cancellation reaches the runner through its own token
             // instead of abandoning the task before it reports a result.

@@ -123,7 +123,7 @@ public sealed class DialogService
             var result = await dialogs.ShowAsync(dialog, CancellationToken.None);
             // The content tree can have only one parent, so it is detached before the next dialog
             // reuses it.
-            dialog.Content = null; // free the control so the same tree can back the next iteration
+            dialog.Content = null;
             if (result != ContentDialogResult.Primary) return null;
 
             // Invariant parsing accepts "14:30"; values of a day or more, e.g. "25:00", are

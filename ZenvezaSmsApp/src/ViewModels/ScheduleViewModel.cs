@@ -75,10 +75,10 @@ public sealed partial class ScheduleViewModel : ObservableObject
     {
         if (item is null || item.Record.Status == ScheduleStatus.Running) return;
         var pick = await _dialogs.PromptScheduleAsync(item.Record.Name, $"{item.Record.Recipients} харилцагч — шинэ цаг сонгоно уу.");
-        // A dismissed prompt returns null and leaves the record untouched. Only the tuple's second
-        // value is used, as the new run time.
+        // A dismissed prompt returns null and leaves the record untouched. Only the picked run
+        // time is used.
         if (pick is not { } picked) return;
-        _store.Reschedule(item.Record.Id, picked.Item2);
+        _store.Reschedule(item.Record.Id, picked.RunAt);
         Refresh();
     }
 

@@ -32,7 +32,7 @@ public static partial class PhoneNumber
             {
                 sb.Append(ch);
             }
-            else if (ch is not (' ' or '(' or ')' or '-' or '.' or '+' or (char)160))
+            else if (ch is not (' ' or '(' or ')' or '-' or '.' or '+' or '\u00A0'))
             {
                 // Тоо болон зөвшөөрөгдсөн тусгаарлагчаас өөр тэмдэгт байвал дугаар биш.
                 return null;
