@@ -5,7 +5,7 @@ using Zenveza.Sms.Core.Messaging;
 namespace Zenveza.Sms.App.Services;
 
 /// <summary>
-/// GSM модемоор SMS илгээдэг [ISmsGateway]. Илгээлтийг ModemService-ээр дамжуулна.
+/// GSM модемоор SMS илгээдэг <see cref="ISmsGateway"/>. Илгээлтийг ModemService-ээр дамжуулна.
 /// </summary>
 public sealed class ModemGateway : ISmsGateway
 {

@@ -4,7 +4,7 @@ using Zenveza.Sms.Core.Data;
 
 namespace Zenveza.Sms.App.ViewModels;
 
-/// <summary>Нэг ажилсан жагсаалтын мөр (түүхэнд).</summary>
+/// <summary>Нэг ажилласан жагсаалтын мөр (түүхэнд).</summary>
 public sealed record CampaignItem(CampaignRecord Record)
 {
     public string OutcomeText => Record.Outcome switch

@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Zenveza.Sms.Core.Data;
 
-/// <summary>Түүх, хуваарь модуудын ортоон SQLite файл.</summary>
+/// <summary>Түүх, хуваарь модулиудын нийтлэг SQLite файл.</summary>
 public sealed class AppDatabase
 {
     private readonly string _connectionString;

@@ -16,7 +16,7 @@ public sealed record VonageOptions
     /// <summary>Илгээгчийн нэр эсвэл утасны дугаар.</summary>
     public string From { get; init; } = string.Empty;
 
-    /// <summary>Дотоодын дугаарыг E.164 болгоход залгана тал.</summary>
+    /// <summary>Дотоодын дугаарыг E.164 болгоход урд нь залгах код.</summary>
     public string CountryCode { get; init; } = Contacts.PhoneNumber.MongoliaCountryCode;
 
     /// <summary>Үлдэгдлээс доош орвол анхааруулж зогсооно.</summary>

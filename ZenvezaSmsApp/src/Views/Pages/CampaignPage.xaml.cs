@@ -25,7 +25,7 @@ public partial class CampaignPage : Page
         // Rebuild the contact columns whenever the source is (re)loaded.
         viewModel.ColumnsChanged += (_, _) => BuildColumns();
 
-        // Insert a {{placeholder}} at the caret of the template box on request.
+        // Insert a [placeholder] at the caret of the template box on request.
         viewModel.PlaceholderRequested += (_, text) => InsertAtCaret(text);
 
         // Built once here so the grid has columns even if the source was loaded before this page
@@ -43,7 +43,7 @@ public partial class CampaignPage : Page
         var index = TemplateBox.CaretIndex;
         TemplateBox.Text = TemplateBox.Text.Insert(index, text);
         // Replacing Text resets the caret, so it is moved past the inserted text; inserting
-        // "{{name}}" at 5 leaves it at 13.
+        // "[name]" at 5 leaves it at 11.
         TemplateBox.CaretIndex = index + text.Length;
         TemplateBox.Focus();
     }
