@@ -171,7 +171,7 @@ public partial class App : Application
         InitializeData();
         // Resolving it is enough: the constructor subscribes, and without this line no
         // notifications appear until something else requests it.
-        Services.GetRequiredService<NotificationService>();     // subscribes to campaign events
+        Services.GetRequiredService<NotificationService>();
         Services.GetRequiredService<SchedulerService>().Start();
 
         // Background work that must not delay the UI.
